@@ -1,0 +1,24 @@
+using System;
+using System.Windows.Forms;
+using Microsoft.VisualBasic;
+namespace updator
+{
+	internal static class Program
+	{
+		[STAThread]
+		private static void Main(string[] args)
+		{
+			System.Windows.Forms.Application.EnableVisualStyles();
+			System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+			Form1.fileURL = args[0];
+			Form1.processName = args[1];
+			Form1.applicationName = args[2];
+			while (Strings.Right(Form1.fileURL, 1) == " ")
+			{
+				int num = Strings.Len(Form1.fileURL);
+				Form1.fileURL = Strings.Left(Form1.fileURL, num - 1);
+			}
+			System.Windows.Forms.Application.Run((Form)new Form1());
+		}
+	}
+}
