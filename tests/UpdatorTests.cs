@@ -11,8 +11,20 @@ using Xunit;
 
 // Runs the built updator.exe with mono in a temp folder, serves the new version on 127.0.0.1,
 // and presses its buttons with xdotool. One class, so the tests run one after another.
-public class UpdatorTests : IDisposable
+public class UpdatorTests : IDisposable, IClassFixture<UpdatorTests.Display>
 {
+	// Xvfb resets, and refuses clients for a moment, whenever its last client leaves: one client stays through all tests.
+	public sealed class Display : IDisposable
+	{
+		private readonly Process client = Process.Start("xdotool", "sleep 600");
+
+		public void Dispose()
+		{
+			client.Kill();
+			client.WaitForExit();
+		}
+	}
+
 	private readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 	private readonly byte[] newApp = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.exe"));
 	private readonly HttpListener server = new HttpListener();
@@ -22,8 +34,8 @@ public class UpdatorTests : IDisposable
 	public UpdatorTests()
 	{
 		Directory.CreateDirectory(dir);
-		File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updator.exe"), Path.Combine(dir, "updator.exe"));
-		File.WriteAllText(Path.Combine(dir, "app.exe"), "old");
+		File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updator.exe"), In("updator.exe"));
+		File.WriteAllText(In("app.exe"), "old");
 		var free = new TcpListener(IPAddress.Loopback, 0);
 		free.Start();
 		int port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -70,7 +82,7 @@ public class UpdatorTests : IDisposable
 	// The id of the shown window whose name is exactly name (xdotool's search ignores case).
 	private string Find(string name)
 	{
-		for (int i = 0; i < 300; i++)
+		for (int i = 0; i < 100; i++)
 		{
 			foreach (string id in Xdotool("search --onlyvisible --name \"^" + name + "$\"").Split('\n').Where(id => id != ""))
 				if (Xdotool("getwindowname " + id) == name)
@@ -110,14 +122,14 @@ public class UpdatorTests : IDisposable
 	}
 
 	[Fact]
-	public void CancelDownload()
+	public async Task CancelDownload()
 	{
 		var serving = Serve(hold: true);
 		var updator = Updator(url);
 		WaitFor(() => File.Exists(In("dl.exe")));
 		Click("cancel");
 		Find("Update was cancelled.");
-		Assert.Throws<AggregateException>(() => serving.Wait(10000)); // cancelling ends the connection
+		await Assert.ThrowsAnyAsync<Exception>(() => serving); // cancelling ends the connection
 		Assert.Equal("old", File.ReadAllText(In("app.exe")));
 		Click("close");
 		Assert.True(updator.WaitForExit(20000));
