@@ -21,7 +21,7 @@ public class UpdatorTests : IDisposable, IClassFixture<UpdatorTests.Display>
 		public void Dispose()
 		{
 			client.Kill();
-			client.WaitForExit();
+			client.WaitForExit(5000);
 		}
 	}
 
@@ -40,8 +40,8 @@ public class UpdatorTests : IDisposable, IClassFixture<UpdatorTests.Display>
 		free.Start();
 		int port = ((IPEndPoint)free.LocalEndpoint).Port;
 		free.Stop();
-		url = "http://127.0.0.1:" + port + "/app.exe";
 		server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+		url = server.Prefixes.Single() + "app.exe";
 		server.Start();
 	}
 
@@ -153,7 +153,7 @@ public class UpdatorTests : IDisposable, IClassFixture<UpdatorTests.Display>
 		updator = Updator(url);
 		Find("Close App");
 		app.Kill();
-		app.WaitForExit();
+		Assert.True(app.WaitForExit(5000));
 		Click("OK");
 		Assert.True(updator.WaitForExit(20000));
 		Assert.Equal(newApp, File.ReadAllBytes(In("app.exe")));
