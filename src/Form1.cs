@@ -106,17 +106,30 @@ namespace updator
 				}
 				if (text4 == "OK")
 				{
-					File.Delete(text2);
-					File.Move(text3, text2);
-					Process.Start(text2);
-					Close();
-					Application.Exit();
+					try
+					{
+						File.Delete(text2);
+						File.Move(text3, text2);
+						Process.Start(text2);
+						Close();
+						Application.Exit();
+					}
+					catch
+					{
+						label1.Text = "Update failed.";
+						button1.Text = "close";
+					}
 				}
 				else
 				{
 					label1.Text = "Update was cancelled.";
 					button1.Text = "close";
 				}
+			}
+			else if (e.Error != null)
+			{
+				label1.Text = "Update failed.";
+				button1.Text = "close";
 			}
 		}
 

@@ -10,9 +10,12 @@ namespace updator
 		{
 			System.Windows.Forms.Application.EnableVisualStyles();
 			System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-			Form1.fileURL = args[0];
-			Form1.processName = args[1];
-			Form1.applicationName = args[2];
+			if (args.Length > 2)
+			{
+				Form1.fileURL = args[0];
+				Form1.processName = args[1];
+				Form1.applicationName = args[2];
+			}
 			while (Strings.Right(Form1.fileURL, 1) == " ")
 			{
 				int num = Strings.Len(Form1.fileURL);

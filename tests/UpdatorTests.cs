@@ -119,6 +119,20 @@ public class UpdatorTests : IDisposable, IClassFixture<UpdatorTests.Display>
 		Assert.Equal(newApp, File.ReadAllBytes(In("app.exe")));
 		Assert.False(File.Exists(In("dl.exe")));
 		WaitFor(() => File.Exists(In("started.txt")));
+
+		// A download that the server refuses, then an app.exe that cannot be replaced: each shows that the update failed.
+		Task.Run(() => { var response = server.GetContext().Response; response.StatusCode = 404; response.Close(); });
+		var failed = Updator(url);
+		Find("Update failed.");
+		Click("close");
+		Assert.True(failed.WaitForExit(20000));
+		File.Delete(In("app.exe"));
+		Directory.CreateDirectory(In("app.exe"));
+		Serve();
+		failed = Updator(url);
+		Find("Update failed.");
+		Click("close");
+		Assert.True(failed.WaitForExit(20000));
 	}
 
 	[Fact]
