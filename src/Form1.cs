@@ -35,19 +35,19 @@ namespace updator
 				progressBar1.Minimum = 0;
 				progressBar1.Maximum = 100;
 				progressBar1.Value = 0;
-				string a = Strings.Replace(Assembly.GetEntryAssembly().Location, "updator.exe", "dl.exe", 1, -1, CompareMethod.Binary);
-				Uri b = new Uri(fileURL);
+				string downloadPath = Strings.Replace(Assembly.GetEntryAssembly().Location, "updator.exe", "dl.exe", 1, -1, CompareMethod.Binary);
+				Uri uri = new Uri(fileURL);
 				if (fileURL != fileURL0)
 				{
 					try
 					{
-						b = new Uri(fileURL);
+						uri = new Uri(fileURL);
 						if (downloadClient == null)
 						{
 							downloadClient = new WebClient();
 							downloadClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(downloadClient_DownloadProgressChanged);
 							downloadClient.DownloadFileCompleted += new AsyncCompletedEventHandler(downloadClient_DownloadFileCompleted);
-							downloadClient.DownloadFileAsync(b, a);
+							downloadClient.DownloadFileAsync(uri, downloadPath);
 						}
 					}
 					catch
@@ -79,17 +79,17 @@ namespace updator
 			if (!e.Cancelled && e.Error == null)
 			{
 				label1.Text = "Completed.";
-				string text = Assembly.GetEntryAssembly().Location;
-				string text2 = Strings.Replace(text, "updator.exe", processName + ".exe", 1, -1, CompareMethod.Binary);
-				string text3 = Strings.Replace(text, "updator.exe", "dl.exe", 1, -1, CompareMethod.Binary);
+				string updatorPath = Assembly.GetEntryAssembly().Location;
+				string applicationPath = Strings.Replace(updatorPath, "updator.exe", processName + ".exe", 1, -1, CompareMethod.Binary);
+				string downloadPath = Strings.Replace(updatorPath, "updator.exe", "dl.exe", 1, -1, CompareMethod.Binary);
 				Process[] processesByName = Process.GetProcessesByName(processName);
-				string text4 = "OK";
-				while (processesByName.Length != 0 && text4 == "OK")
+				string answer = "OK";
+				while (processesByName.Length != 0 && answer == "OK")
 				{
 					int num = processesByName.Length;
 					if (num == 1)
 					{
-						text4 = MessageBox.Show("One " + applicationName + " process is still running.\r\nClose " + applicationName + ".", "Close " + applicationName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation).ToString();
+						answer = MessageBox.Show("One " + applicationName + " process is still running.\r\nClose " + applicationName + ".", "Close " + applicationName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation).ToString();
 					}
 					else
 					{
@@ -100,17 +100,17 @@ namespace updator
 						obj[3] = " processes are still running.\r\nClose ";
 						obj[4] = applicationName;
 						obj[5] = ".";
-						text4 = MessageBox.Show(string.Concat(obj), "Close " + applicationName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation).ToString();
+						answer = MessageBox.Show(string.Concat(obj), "Close " + applicationName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation).ToString();
 					}
 					processesByName = Process.GetProcessesByName(processName);
 				}
-				if (text4 == "OK")
+				if (answer == "OK")
 				{
 					try
 					{
-						File.Delete(text2);
-						File.Move(text3, text2);
-						Process.Start(text2);
+						File.Delete(applicationPath);
+						File.Move(downloadPath, applicationPath);
+						Process.Start(applicationPath);
 						Close();
 						Application.Exit();
 					}
