@@ -86,21 +86,13 @@ namespace updator
 				string answer = "OK";
 				while (processesByName.Length != 0 && answer == "OK")
 				{
-					int num = processesByName.Length;
-					if (num == 1)
+					if (processesByName.Length == 1)
 					{
 						answer = MessageBox.Show("One " + applicationName + " process is still running.\r\nClose " + applicationName + ".", "Close " + applicationName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation).ToString();
 					}
 					else
 					{
-						string[] obj = new string[6];
-						obj[0] = processesByName.Length.ToString();
-						obj[1] = Strings.Space(1);
-						obj[2] = applicationName;
-						obj[3] = " processes are still running.\r\nClose ";
-						obj[4] = applicationName;
-						obj[5] = ".";
-						answer = MessageBox.Show(string.Concat(obj), "Close " + applicationName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation).ToString();
+						answer = MessageBox.Show(processesByName.Length + Strings.Space(1) + applicationName + " processes are still running.\r\nClose " + applicationName + ".", "Close " + applicationName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation).ToString();
 					}
 					processesByName = Process.GetProcessesByName(processName);
 				}

@@ -18,10 +18,9 @@ namespace updator
 			}
 			while (Strings.Right(Form1.fileURL, 1) == " ")
 			{
-				int num = Strings.Len(Form1.fileURL);
-				Form1.fileURL = Strings.Left(Form1.fileURL, num - 1);
+				Form1.fileURL = Strings.Left(Form1.fileURL, Strings.Len(Form1.fileURL) - 1);
 			}
-			System.Windows.Forms.Application.Run((Form)new Form1());
+			System.Windows.Forms.Application.Run(new Form1());
 		}
 	}
 }
