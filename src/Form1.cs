@@ -35,7 +35,7 @@ namespace updator
 				progressBar1.Minimum = 0;
 				progressBar1.Maximum = 100;
 				progressBar1.Value = 0;
-				string downloadPath = Strings.Replace(Assembly.GetEntryAssembly().Location, "updator.exe", "dl.exe", 1, -1, CompareMethod.Binary);
+				string downloadPath = Strings.Replace(Assembly.GetEntryAssembly().Location, "updator.exe", "dl.exe");
 				Uri uri = new Uri(fileURL);
 				if (fileURL != fileURL0)
 				{
@@ -80,8 +80,8 @@ namespace updator
 			{
 				label1.Text = "Completed.";
 				string updatorPath = Assembly.GetEntryAssembly().Location;
-				string applicationPath = Strings.Replace(updatorPath, "updator.exe", processName + ".exe", 1, -1, CompareMethod.Binary);
-				string downloadPath = Strings.Replace(updatorPath, "updator.exe", "dl.exe", 1, -1, CompareMethod.Binary);
+				string applicationPath = Strings.Replace(updatorPath, "updator.exe", processName + ".exe");
+				string downloadPath = Strings.Replace(updatorPath, "updator.exe", "dl.exe");
 				Process[] processesByName = Process.GetProcessesByName(processName);
 				string answer = "OK";
 				while (processesByName.Length != 0 && answer == "OK")
