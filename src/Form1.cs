@@ -20,8 +20,8 @@ namespace updator
 		private Button button1 = null;
 		private Label label1 = null;
 
-		public static string fileURL0 = "http://blank.com";
-		public static string fileURL = fileURL0;
+		public static string defaultFileURL = "http://blank.com";
+		public static string fileURL = defaultFileURL;
 
 		public Form1()
 		{
@@ -37,7 +37,7 @@ namespace updator
 				progressBar1.Value = 0;
 				string downloadPath = Strings.Replace(Assembly.GetEntryAssembly().Location, "updator.exe", "dl.exe");
 				Uri uri = new Uri(fileURL);
-				if (fileURL != fileURL0)
+				if (fileURL != defaultFileURL)
 				{
 					try
 					{
